@@ -56,9 +56,9 @@ namespace CSTiger
         /// </summary>
         ~TigerLookup()
         {
-            brIdx.BaseStream.Dispose();
-            brLcd.BaseStream.Dispose();
-            fDat.Dispose();
+            brIdx?.BaseStream.Dispose();
+            brLcd?.BaseStream.Dispose();
+            fDat?.Dispose();
         }
 
         /// <summary>

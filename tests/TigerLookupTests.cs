@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 using Xunit;
 
 namespace CSTiger.Tests
@@ -13,6 +14,22 @@ namespace CSTiger.Tests
             Path.Combine(AppContext.BaseDirectory, "data") + Path.DirectorySeparatorChar;
 
         private readonly TigerLookup tiger = new TigerLookup(dataPath);
+
+        [Fact]
+        public void WrongFolderThrowsAndProcessGoesOn()
+        {
+            Assert.ThrowsAny<IOException>(OpenMissingFolder);
+
+            // The half-built object is finalized here; a crash there would end the test run.
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void OpenMissingFolder()
+        {
+            new TigerLookup("/no/such/folder/");
+        }
 
         [Fact]
         public void ExactZipPlus4ReturnsEveryRecordDecoded()

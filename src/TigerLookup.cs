@@ -9,7 +9,7 @@ namespace CSTiger
     /// Provides the mechanism for querying a Tiger
     /// flat-file database.
     /// </summary>
-    public class TigerLookup
+    public class TigerLookup : IDisposable
     {
         /// <summary>
         /// Bits of the per-record flag byte. Each set bit means a delta-coded field follows, in the
@@ -59,6 +59,17 @@ namespace CSTiger
             brIdx?.BaseStream.Dispose();
             brLcd?.BaseStream.Dispose();
             fDat?.Dispose();
+        }
+
+        /// <summary>
+        /// Closes the three data files now instead of at finalization.
+        /// </summary>
+        public void Dispose()
+        {
+            brIdx.BaseStream.Dispose();
+            brLcd.BaseStream.Dispose();
+            fDat.Dispose();
+            GC.SuppressFinalize(this);
         }
 
         /// <summary>

@@ -346,14 +346,14 @@ namespace CSTiger
                     }
 
                     // unpack the original latitude & longitude texts from the from fields
-                    char litSign = '+';
+                    char latSign = '+';
                     char lonSign = '+';
                     int lat = newRec.latFrom;
                     int lon = newRec.lonFrom;
 
                     if (lat < 0)
                     {
-                        litSign = '-';
+                        latSign = '-';
                         lat *= -1;
                     }
 
@@ -368,7 +368,7 @@ namespace CSTiger
                     string latText = lat.ToString("D9");
                     string lonText = lon.ToString("D9");
 
-                    newRec.latitude = litSign + latText.Substring(0, 3) + "." + latText.Substring(3);
+                    newRec.latitude = latSign + latText.Substring(0, 3) + "." + latText.Substring(3);
                     newRec.longitude = lonSign + lonText.Substring(0, 3) + "." + lonText.Substring(3);
 
                     // Record the first Zip5 record

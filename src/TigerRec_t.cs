@@ -72,8 +72,8 @@ namespace CSTiger
         public TigerRec_t()
         {
             plus4 = pmsa = cmsa = block = 0;
-            latFrom = lonFrom = latTo = lonTo = tract = (int)0;
-            side = (byte)0;
+            latFrom = lonFrom = latTo = lonTo = tract = 0;
+            side = 0;
             // Defaults to zip5 so that the first record, copied as the ZIP fallback, is already
             // tagged at that level.
             level = Level.zip5;
